@@ -68,6 +68,7 @@ namespace WSUS_PatchStatus
 				// to open the file.
 				StreamWriter myWriter = new StreamWriter(strOutputFile, false, System.Text.Encoding.Unicode);
 				GatherApprovalInfo(wus, myWriter);
+				myWriter.Close();
 			}
 			catch (Exception e) {
 				System.Console.WriteLine("Exception occurred trying to open output file.");
