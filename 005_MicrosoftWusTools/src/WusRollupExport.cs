@@ -178,9 +178,16 @@ namespace Microsoft.WusTools
 			}
 		}
 		
+		//--------------------------------------------------------------------------
+		//	Member:		ExportTargetGroupSummary
+		//	Purpose:	Writes the id and name of a computer target group.
+		//--------------------------------------------------------------------------
         public void ExportTargetGroupSummary(XmlTextWriter dataWriter, IComputerTargetGroup targetGroup) 
 		{
-
+			dataWriter.WriteStartElement(Constants.TargetGroupInfoNode);
+			dataWriter.WriteElementString(Constants.TargetGroupIdNode, targetGroup.Id.ToString());
+			dataWriter.WriteElementString(Constants.TargetGroupNameNode, targetGroup.Name);
+			dataWriter.WriteEndElement();
 		}
 		
 		//--------------------------------------------------------------------------
