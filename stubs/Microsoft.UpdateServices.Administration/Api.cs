@@ -120,9 +120,9 @@ namespace Microsoft.UpdateServices.Administration
     {
         DateTime StartTime { get; }
         DateTime EndTime { get; }
-        string Error { get; }
+        SynchronizationError Error { get; }
         string ErrorText { get; }
-        string Result { get; }
+        SynchronizationResult Result { get; }
         bool StartedManually { get; }
         SynchronizationUpdateErrorInfoCollection UpdateErrors { get; }
     }
@@ -130,7 +130,7 @@ namespace Microsoft.UpdateServices.Administration
     public class SynchronizationUpdateErrorInfo : ServerObject
     {
         public UpdateRevisionId UpdateId => new UpdateRevisionId(Get<Guid>(), 0);
-        public string Error => Get<string>();
+        public SynchronizationError Error => Get<SynchronizationError>();
         public string ErrorText => Get<string>();
     }
 
@@ -252,6 +252,10 @@ namespace Microsoft.UpdateServices.Administration
     public enum UpdateInstallationState { Unknown, NotApplicable, NotInstalled, Downloaded, Installed, Failed, InstalledPendingReboot }
 
     public enum InstallationStatus { Succeeded, Failed, FailedOrRequiresAdministratorAction }
+
+    public enum SynchronizationError { NoError, FileDownloadError }
+
+    public enum SynchronizationResult { Never, Succeeded, Failed }
 
     public enum PublicationState { Published, Expired }
 

@@ -141,9 +141,9 @@ namespace Microsoft.UpdateServices.Administration
     {
         public DateTime StartTime => Get<DateTime>();
         public DateTime EndTime => Get<DateTime>();
-        public string Error => Get<string>();
+        public SynchronizationError Error => Get<SynchronizationError>();
         public string ErrorText => Get<string>();
-        public string Result => Get<string>();
+        public SynchronizationResult Result => Get<SynchronizationResult>();
         public bool StartedManually => Get<bool>();
         public SynchronizationUpdateErrorInfoCollection UpdateErrors
             => new SynchronizationUpdateErrorInfoCollection().Fill(Children<SynchronizationUpdateErrorInfo>("UpdateError"));
