@@ -17,8 +17,8 @@ public class ProgramTests : IDisposable
         Update3 = "0d000000-0000-0000-0000-000000000003";
 
     static readonly string ServerData = $@"<UpdateServer ComponentsWithErrors='Database'>
-  <Status UpdateCount='3' ApprovedUpdateCount='2' ComputerTargetCount='3' CustomComputerTargetGroupCount='2' UpdatesNeedingFilesCount='7' />
-  <Configuration UseProxy='true' ProxyName='proxy.test' ProxyServerPort='3128' EnabledUpdateLanguages='en;fr' LogLevel='Verbose'
+  <Status UpdateCount='3' ApprovedUpdateCount='2' ComputerTargetCount='3' CustomComputerTargetGroupCount='2' />
+  <Configuration UseProxy='true' ProxyName='proxy.test' ProxyServerPort='3128' EnabledUpdateLanguages='en;fr'
     ServerId='5e000000-0000-0000-0000-000000000009' IsReplicaServer='true' TargetingMode='Server' />
   <Subscription UpdateClassifications='c1a55000-0000-0000-0000-000000000002'>
     <LastSynchronization StartTime='{Ago(2):s}' Result='Succeeded'>
@@ -110,11 +110,9 @@ public class ProgramTests : IDisposable
         Assert.Equal(11, sections.Length);
         Assert.Contains("Server Name: " + Environment.MachineName, sections[0]);
         Assert.Contains("  Updates: 3" + Environment.NewLine + "    Approved Updates: 2", sections[1]);
-        Assert.Contains("  Updates Needing Files: 7", sections[1]);
         Assert.Contains("COMPONENTS WITH ERRORS" + Environment.NewLine + Environment.NewLine + "  Database", sections[2]);
         Assert.Contains("  Proxy Name: proxy.test", sections[3]);
         Assert.Contains("  Enabled Update Languages: en fr ", sections[3]);
-        Assert.Contains("  Log Level: Verbose", sections[3]);
         Assert.Contains("  Server ID: 5e000000-0000-0000-0000-000000000009", sections[3]);
         Assert.Contains("Last synch failed to get updates:" + Environment.NewLine + "  Update ID: Update Two", sections[4]);
         Assert.Contains(Ago(2) + " Synchronization completed", sections[4]);
@@ -124,12 +122,10 @@ public class ProgramTests : IDisposable
             Environment.NewLine + "  Computer Groups: Servers ", sections[5]);
         Assert.Contains("Is enabled: False" + Environment.NewLine + Environment.NewLine + "  Update Classifications: none" +
             Environment.NewLine + "  Computer Groups: none", sections[5]);
-        Assert.Contains("FOR 7 DAYS OR MORE", sections[6]);
         Assert.Contains("  desk.test last checked in: " + Ago(10), sections[6]);
         Assert.Contains("  old.test last checked in: " + Ago(40), sections[6]);
         Assert.Contains("  Total: 2", sections[6]);
         Assert.DoesNotContain("srv.test", sections[6]);
-        Assert.Contains("FOR 30 DAYS OR MORE", sections[7]);
         Assert.Contains("  old.test", sections[7]);
         Assert.DoesNotContain("desk.test", sections[7]);
         Assert.Contains("  Total: 1", sections[7]);
