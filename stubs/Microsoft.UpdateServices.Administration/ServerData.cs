@@ -227,11 +227,14 @@ namespace Microsoft.UpdateServices.Administration
 
         /// <summary>For each update on the server, the states of its installation records on this group's computers.</summary>
         public UpdateSummaryCollection GetSummaryPerUpdate()
-            => new UpdateSummaryCollection().Fill(Server.Updates.Select(u => new UpdateSummary
+        {
+            List<UpdateInstallationInfo> installations = Computers.SelectMany(c => c.Installations).ToList();
+            return new UpdateSummaryCollection().Fill(Server.Updates.Select(u => new UpdateSummary
             {
                 UpdateId = u.Id.UpdateId,
-                States = Computers.SelectMany(c => c.Installations).Where(i => i.UpdateId == u.Id.UpdateId).Select(i => i.UpdateInstallationState).ToList()
+                States = installations.Where(i => i.UpdateId == u.Id.UpdateId).Select(i => i.UpdateInstallationState).ToList()
             }));
+        }
 
         /// <summary>For each computer of this group, the states of all its installation records.</summary>
         public UpdateSummaryCollection GetTotalSummaryPerComputerTarget()
