@@ -114,7 +114,7 @@ namespace Microsoft.WusTools
 				// write the begin element
 				dataWriter.WriteStartDocument();
 				// Every section below is written as a direct child of RollupData. The order is
-				// ServerData, UpdateClassification, UpdateInfo, then TargetInfo.
+				// ServerData, UpdateClassification, UpdateInfo, TargetGroupInfo, then TargetInfo.
 				dataWriter.WriteStartElement(Constants.RollupDataNode);
 
                 bool IsReplica = updateServer.GetConfiguration().IsReplicaServer;
