@@ -62,18 +62,23 @@ namespace WSUS_PatchStatus
 			// the catch in Main.
 			wus = AdminProxy.GetUpdateServer();
 
+			StreamWriter myWriter;
 			try {
-				// Overwrites any existing file (append is false) and writes UTF-16 text. Any
-				// exception from GatherApprovalInfo is also caught below and reported as a failure
-				// to open the file.
-				StreamWriter myWriter = new StreamWriter(strOutputFile, false, System.Text.Encoding.Unicode);
-				GatherApprovalInfo(wus, myWriter);
-				myWriter.Close();
+				// Overwrites any existing file (append is false) and writes UTF-16 text.
+				myWriter = new StreamWriter(strOutputFile, false, System.Text.Encoding.Unicode);
 			}
 			catch (Exception e) {
 				System.Console.WriteLine("Exception occurred trying to open output file.");
 				System.Console.WriteLine(e.Message);
 				return;
+			}
+			// An exception from GatherApprovalInfo closes the file, keeping the rows written so
+			// far, and reaches the catch in Main.
+			try {
+				GatherApprovalInfo(wus, myWriter);
+			}
+			finally {
+				myWriter.Close();
 			}
 		}
 

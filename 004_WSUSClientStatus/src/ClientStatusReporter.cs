@@ -66,19 +66,27 @@ namespace WSUS_ClientStatus
 	    // server".
 	    IsWSUSServer = true;
 	    IUpdateServer myServer = AdminProxy.GetUpdateServer();
+	    StreamWriter myWriter;
 	    try
 	    {
-		// Overwrites any existing file and writes UTF-16 with a byte order mark. Any exception
-		// thrown while gathering is also caught below and reported as a failure to open the file,
-		// and the writer is then left unclosed.
-		StreamWriter myWriter = new StreamWriter( strOutputFile, false, Encoding.Unicode );
-		GatherClientInfo( myServer, myWriter );
-		myWriter.Close();
+		// Overwrites any existing file and writes UTF-16 with a byte order mark.
+		myWriter = new StreamWriter( strOutputFile, false, Encoding.Unicode );
 	    }
 	    catch(Exception e)
 	    {
 		Console.WriteLine("Exception occurred trying to open output file.");
 		Console.WriteLine(e.Message);
+		return;
+	    }
+	    // An exception thrown while gathering closes the file, keeping the rows written so far,
+	    // and reaches the catch in Main.
+	    try
+	    {
+		GatherClientInfo( myServer, myWriter );
+	    }
+	    finally
+	    {
+		myWriter.Close();
 	    }
         }
 
