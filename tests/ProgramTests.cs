@@ -150,6 +150,17 @@ public class ProgramTests : IDisposable
         Assert.Contains("CLIENT COMPUTER LIST" + Environment.NewLine + Environment.NewLine + "  None", output);
     }
 
+    [Theory]
+    [InlineData("WSUS3_BasicInfo")]
+    [InlineData("WSUS_BasicInfo")]
+    public void ServerReportDoesNotSayAFailedSynchGotAllUpdates(string program)
+    {
+        string output = Run(program, DataFile(EmptyServerData.Replace("<LastSynchronization />", "<LastSynchronization Result='Failed' />")));
+
+        Assert.DoesNotContain("Last synch got all updates!", output);
+        Assert.Contains("Last synch failed to get updates:", output);
+    }
+
     [Fact]
     public void ApprovalStatusWritesOneRowPerApproval()
     {

@@ -247,9 +247,9 @@ namespace WSUS3_BasicInfo
             Console.WriteLine("Last synch result: " + lastSyncInfo.Result);
             Console.WriteLine("Last synch was manual: " + lastSyncInfo.StartedManually);
             SynchronizationUpdateErrorInfoCollection lastSyncErrors = lastSyncInfo.UpdateErrors;
-            // An empty error collection is taken to mean the last synchronization received every
-            // update.
-            if (lastSyncErrors.Count < 1)
+            // An empty error collection from a synchronization that did not fail is taken to mean
+            // it received every update.
+            if (lastSyncErrors.Count < 1 && lastSyncInfo.Result != SynchronizationResult.Failed)
                 Console.WriteLine("Last synch got all updates!");
             else
             {

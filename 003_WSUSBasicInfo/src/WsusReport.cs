@@ -215,9 +215,9 @@ namespace WSUS_BasicInfo
             Console.WriteLine("Last synch was manual: " + mysynchinfo.StartedManually.ToString());
             SynchronizationUpdateErrorInfoCollection myupdateerrors = new SynchronizationUpdateErrorInfoCollection();
             myupdateerrors = mysynchinfo.UpdateErrors;
-            // An empty error collection is taken to mean every update was fetched in the last
-            // synchronization.
-            if (myupdateerrors.Count < 1)
+            // An empty error collection from a synchronization that did not fail is taken to mean
+            // every update was fetched in it.
+            if (myupdateerrors.Count < 1 && mysynchinfo.Result != SynchronizationResult.Failed)
                 Console.WriteLine("Last synch got all updates!");
             else
             {
