@@ -255,10 +255,10 @@ public class ProgramTests : IDisposable
     }
 
     [Theory]
-    [InlineData("WSUS3_BasicInfo", "An unexpected error happened during processing.")]
-    [InlineData("WSUS_ApprovalStatus", "An unhandled error occurred during the execution of the program.", "out.tsv")]
-    [InlineData("WSUS_BasicInfo", "An unexpected error happened during processing.")]
-    [InlineData("WSUS_ClientStatus", "An unhandled error occurred during the execution of the program.", "out.tsv")]
+    [InlineData("WSUS3_BasicInfo", "This machine does not appear to be a WSUS Server.")]
+    [InlineData("WSUS_ApprovalStatus", "This machine does not appear to be a WSUS Server.", "out.tsv")]
+    [InlineData("WSUS_BasicInfo", "This machine does not appear to be a WSUS Server.")]
+    [InlineData("WSUS_ClientStatus", "This machine does not appear to be a WSUS Server.", "out.tsv")]
     [InlineData("WusRollupExport", "WusRollupExport failed with the below exception!", "out.xml", "http://wsus.test/WsusAdmin")]
     public void NoServerPrintsTheProgramsMessage(string program, string message, params string[] args)
     {

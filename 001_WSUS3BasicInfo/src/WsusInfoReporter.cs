@@ -42,16 +42,16 @@ namespace WSUS3_BasicInfo
         
         static void Main2()
         {
-            // Set before any server call, so every exception raised from here on is reported by
-            // Main with its message and stack trace rather than the "not a WSUS Server" notice.
-            IsWSUSServer = true;
-
             // Connect to local WSUS server
             IUpdateServer myServer = null;
                       
             // Get a server object representing the WSUS server.
             // The go to code, connect to a local WSUS server on the default port:
             myServer = AdminProxy.GetUpdateServer();
+            // Set once the server is reached, so a failure to connect gets the "not a WSUS Server"
+            // notice and every exception raised after it is reported by Main with its message and
+            // stack trace.
+            IsWSUSServer = true;
             // The connection is passed down rather than stored, so every section shares the one
             // server object.
             GatherServerInfo(myServer);

@@ -29,8 +29,8 @@ namespace WSUS_PatchStatus
 			}
 			catch
 			{
-				// IsWSUSServer is already true once Main2 has been entered, so the message
-				// reflects that flag rather than what actually failed.
+				// IsWSUSServer is true once Main2 has reached the server, so a failure to connect
+				// reports that the machine is not a WSUS server.
 				if (IsWSUSServer)
 				{
 					System.Console.WriteLine("An unhandled error occurred during the execution of the program.");
@@ -51,16 +51,15 @@ namespace WSUS_PatchStatus
 
 		private static void Main2(string strOutputFile )
 		{
-			// Set before connecting, so if Main2 is reached at all the catch in Main treats any
-			// later failure as a general error rather than reporting that the machine is not a
-			// WSUS server.
-			IsWSUSServer = true;
 			// Get a reference to the local update server.
 			IUpdateServer wus = null;
 			System.Console.WriteLine("Connecting to the local WSUS Server...");
 			// GetUpdateServer with no arguments targets the local machine; a throw here ends up in
 			// the catch in Main.
 			wus = AdminProxy.GetUpdateServer();
+			// Set once connected, so the catch in Main treats any later failure as a general error
+			// rather than reporting that the machine is not a WSUS server.
+			IsWSUSServer = true;
 
 			StreamWriter myWriter;
 			try {

@@ -34,13 +34,12 @@ namespace WSUS_BasicInfo
 
         static private void Main2()
         {
-            // Set before the server is contacted so the catch can tell the two failures apart: if
-            // GetUpdateServer throws, the flag is still true here, so a machine without the WSUS
-            // API assemblies fails earlier, when Main2 is compiled, and prints the "not a WSUS
-            // Server" message.
-            IsWSUSServer = true; // Assume this for now.
             IUpdateServer myServer = null;
             myServer = AdminProxy.GetUpdateServer();
+            // Set once the server is reached so the catch can tell the two failures apart: if
+            // GetUpdateServer throws, or Main2 cannot be compiled on a machine without the WSUS
+            // API assemblies, the flag is still false and the "not a WSUS Server" message prints.
+            IsWSUSServer = true; // Assume this for now.
             GatherServerInfo(myServer);
         }
 

@@ -61,11 +61,11 @@ namespace WSUS_ClientStatus
 
 	static void Main2( string strOutputFile )
 	{
-	    // Set before any WSUS call so that a failure after this point is reported with its stack
-	    // trace; a failure before it, such as the arguments check, is reported as "not a WSUS
-	    // server".
-	    IsWSUSServer = true;
 	    IUpdateServer myServer = AdminProxy.GetUpdateServer();
+	    // Set once the server is reached so that a failure after this point is reported with its
+	    // stack trace; a failure before it, such as the connection itself, is reported as "not a
+	    // WSUS server".
+	    IsWSUSServer = true;
 	    StreamWriter myWriter;
 	    try
 	    {
