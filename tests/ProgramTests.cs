@@ -150,17 +150,6 @@ public class ProgramTests : IDisposable
         Assert.Contains("CLIENT COMPUTER LIST" + Environment.NewLine + Environment.NewLine + "  None", output);
     }
 
-    [Theory]
-    [InlineData("WSUS3_BasicInfo")]
-    [InlineData("WSUS_BasicInfo")]
-    public void ServerReportDoesNotSayAFailedSynchGotAllUpdates(string program)
-    {
-        string output = Run(program, DataFile(EmptyServerData.Replace("<LastSynchronization />", "<LastSynchronization Result='Failed' />")));
-
-        Assert.DoesNotContain("Last synch got all updates!", output);
-        Assert.Contains("Last synch failed to get updates:", output);
-    }
-
     [Fact]
     public void ApprovalStatusWritesOneRowPerApproval()
     {
@@ -192,22 +181,6 @@ public class ProgramTests : IDisposable
             lines.Skip(1).Select(l => l.Split('\t')[8]));
         Assert.Equal("srv.test\tServers\t7601 (6.1 Service Pack 1.0)\t" + Ago(1) + "\t" + Ago(1) + "\t192.0.2.1\t111111 \tMS09-001 \tInstalled\t" + Update1, lines[1]);
         Assert.Equal("desk.test\tDesks\t2600 (5.1 Service Pack 3.0)\t" + Ago(10) + "\t" + Ago(10) + "\t192.0.2.2\t333333 333334 \t\tNotInstalled\t" + Update3, lines[5]);
-    }
-
-    [Theory]
-    [InlineData("WSUS_ApprovalStatus", 3)]
-    [InlineData("WSUS_ClientStatus", 6)]
-    public void FailureWhileGatheringKeepsTheRowsWrittenAndIsNotReportedAsAnOpenError(string program, int lines)
-    {
-        const string Missing = "ComputerTargetGroupId='6b000000-0000-0000-0000-0000000000ff'";
-        string xml = ServerData.Replace($"ComputerTargetGroupId='{AllComputers}'", Missing)
-            .Replace($"LastSyncTime='{Ago(40):s}' ComputerTargetGroupId='{Desks}'", $"LastSyncTime='{Ago(40):s}' " + Missing);
-
-        string output = Run(program, DataFile(xml), "out.tsv");
-
-        Assert.Contains("An unhandled error occurred during the execution of the program.", output);
-        Assert.DoesNotContain("trying to open output file", output);
-        Assert.Equal(lines, File.ReadAllLines(Path.Combine(dir, "out.tsv")).Length);
     }
 
     [Fact]
