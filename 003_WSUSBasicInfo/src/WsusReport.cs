@@ -396,15 +396,15 @@ namespace WSUS_BasicInfo
                 Console.WriteLine("CLIENT COMPUTER LIST");
 
             Console.WriteLine();
-            ComputerTargetGroupCollection myinvite = myServer.GetComputerTargetGroups();
+            ComputerTargetGroupCollection mygroups = myServer.GetComputerTargetGroups();
             // With no groups at all, both passes print only "None".
-            if (myinvite.Count < 1)
+            if (mygroups.Count < 1)
             {
                 Console.WriteLine("  None");
             }
             else
             {
-                foreach (IComputerTargetGroup mytargetgroup in myinvite)
+                foreach (IComputerTargetGroup mytargetgroup in mygroups)
                 {
                     Console.WriteLine("  Target Group: " + mytargetgroup.Name);
                     // The member count is always printed, and the computers themselves are listed
