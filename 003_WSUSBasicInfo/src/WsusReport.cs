@@ -1,6 +1,5 @@
 using System;
 using Microsoft.UpdateServices.Administration;
-using Microsoft.UpdateServices.Administration;
 using System.Collections.Specialized;
 
 namespace WSUS_BasicInfo
@@ -71,9 +70,9 @@ namespace WSUS_BasicInfo
             PrintSeparator();
             // The same check runs twice with different windows. A computer silent for 30 days also
             // appears in the 7-day list.
-            GetComputersNotCheckingIn(myServer, (int)7);
+            GetComputersNotCheckingIn(myServer, 7);
             PrintSeparator();
-            GetComputersNotCheckingIn(myServer, (int)30);
+            GetComputersNotCheckingIn(myServer, 30);
             PrintSeparator();
             // The group list is read twice: the first pass prints only group names and counts, the
             // second also lists each member computer.
@@ -365,7 +364,7 @@ namespace WSUS_BasicInfo
             // The cutoff is counted back from local time now. With numDays 7 and a run at noon on
             // the 10th, the cutoff is noon on the 3rd, and only computers whose last status report
             // is strictly earlier than that are listed.
-            myday = myday.AddDays((double)-numDays);
+            myday = myday.AddDays(-numDays);
             Console.WriteLine("COMPUTERS THAT HAVE NOT CONTACTED THE WSUS SERVER FOR " + numDays + " DAYS OR MORE (since " + myday.ToString() + "):");
             Console.WriteLine();
             ComputerTargetCollection mycol = myServer.GetComputerTargets();
