@@ -84,10 +84,7 @@ namespace WSUS_BasicInfo
         }
 
         static private void GetBasicWSUSStatus(IUpdateServer myServer)
-            { UpdateServerStatus mystatus = 
-                new UpdateServerStatus();
-            // The status object created above is replaced by the one the server returns.
-            mystatus = myServer.GetStatus();
+            { UpdateServerStatus mystatus = myServer.GetStatus();
             Console.WriteLine("  Updates: " + mystatus.UpdateCount.ToString());
             Console.WriteLine("    Approved Updates: " + mystatus.ApprovedUpdateCount.ToString());
             Console.WriteLine("    Not Approved Updates: " + mystatus.NotApprovedUpdateCount.ToString());
@@ -122,11 +119,7 @@ namespace WSUS_BasicInfo
         {
             Console.WriteLine("COMPONENTS WITH ERRORS");
             Console.WriteLine();
-            StringCollection mysc = 
-                new StringCollection();
-            // The returned collection replaces the empty one created above, so an empty result
-            // prints "None.".
-            mysc = myServer.GetComponentsWithErrors();
+            StringCollection mysc = myServer.GetComponentsWithErrors();
             if (mysc.Count > 0)
                 foreach (String mys in mysc)
                 {
@@ -153,9 +146,8 @@ namespace WSUS_BasicInfo
             Console.WriteLine();
             Console.WriteLine("Updates Settings:");
             Console.WriteLine("  All Update Languages Enabled: " + myconfig.AllUpdateLanguagesEnabled);
-            StringCollection mysc = new StringCollection();
             // If no languages are returned, the line stays blank after the label.
-            mysc = myconfig.GetEnabledUpdateLanguages();
+            StringCollection mysc = myconfig.GetEnabledUpdateLanguages();
             Console.Write("  Enabled Update Languages: ");
             foreach (string myst in mysc)
             {
@@ -211,8 +203,7 @@ namespace WSUS_BasicInfo
             Console.WriteLine("Last synch error text: " + mysynchinfo.ErrorText);
             Console.WriteLine("Last synch result: " + mysynchinfo.Result.ToString());
             Console.WriteLine("Last synch was manual: " + mysynchinfo.StartedManually.ToString());
-            SynchronizationUpdateErrorInfoCollection myupdateerrors = new SynchronizationUpdateErrorInfoCollection();
-            myupdateerrors = mysynchinfo.UpdateErrors;
+            SynchronizationUpdateErrorInfoCollection myupdateerrors = mysynchinfo.UpdateErrors;
             // An empty error collection from a synchronization that did not fail is taken to mean
             // every update was fetched in it.
             if (myupdateerrors.Count < 1 && mysynchinfo.Result != SynchronizationResult.Failed)
