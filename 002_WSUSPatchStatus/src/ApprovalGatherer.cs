@@ -41,7 +41,7 @@ namespace WSUS_PatchStatus
 					myApproval.ApprovalCreationDate = approval.CreationDate;
 					myApproval.ApprovalDeadline = approval.Deadline;
 					myApproval.ApprovalState = approval.State;
-					myApproval.ApprovalApprovalID = approval.Id;
+					myApproval.ApprovalId = approval.Id;
 
 					PrintApproval(myApproval, myWriter);
 				}
@@ -95,7 +95,7 @@ namespace WSUS_PatchStatus
 			myWriter.Write("\t");
 			myWriter.Write(myApproval.UpdateIsSuperSeded);
 			myWriter.Write("\t");
-			myWriter.Write(myApproval.ApprovalApprovalID);
+			myWriter.Write(myApproval.ApprovalId);
 			myWriter.Write("\t");
 			myWriter.Write(myApproval.UpdateId);
 			myWriter.WriteLine();

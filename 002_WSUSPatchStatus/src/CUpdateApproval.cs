@@ -33,7 +33,7 @@ namespace WSUS_PatchStatus
 		public System.DateTime UpdateArrivalDate;
 		public string UpdateTitle;
 		public Guid UpdateId;
-		public Guid ApprovalApprovalID;
+		public Guid ApprovalId;
 		public bool UpdateIsLatestRevision;
 		#endregion
 	}
